@@ -354,13 +354,14 @@ namespace Biz.Common.ClassesDefinition
                     {
                         // The whole payload must already be buffered, which needs at least end +
                         // messageLength + 1 bytes. Otherwise parsing stops and the partial frame
-                        // stays for the next pass.
+                        // stays, from its STX on, for the next pass.
                         if ((buffer.Length > end + messageLength))
                         {
                             stop = end + messageLength + 1;
                         }
                         else
                         {
+                            stop = stx;
                             break;
                         }
 
