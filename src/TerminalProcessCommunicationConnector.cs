@@ -71,6 +71,8 @@ namespace Biz.Common.ClassesDefinition
             m_Connector.SendBufferSize = 100000;
             m_TcpStream = m_Connector.GetStream();
             m_RecievedBuffers = new Queue<List<byte>>();
+            m_WorkingBuffer = new List<byte>();
+            m_QueueLock = new ReaderWriterLockSlim();
 
             m_CallBack = messageCallBack;
             m_NewConnectionCallBack = newConnectionCallBack;
@@ -82,8 +84,6 @@ namespace Biz.Common.ClassesDefinition
             // Reading starts here, before the constructor returns, so callbacks can fire on
             // another thread from this point on.
             Task.Factory.StartNew(new Action(Recieve));
-            m_WorkingBuffer = new List<byte>();
-            m_QueueLock = new ReaderWriterLockSlim();
             // Parsing runs on its own thread, so message callbacks never run on the socket reader
             // thread.
             Task.Factory.StartNew(new Action(ProccessRecivedBuffers));
@@ -103,7 +103,7 @@ namespace Biz.Common.ClassesDefinition
             if(IsAlive)
             {
                 // When a name is given, the message is sent only if it matches this connector's
-                // Name. A mismatch closes this connector.
+                // Name. A mismatch sends nothing and leaves this connector open.
                 bool? processMessage = true;
                 if (!string.IsNullOrEmpty(name))
                 {
@@ -152,10 +152,6 @@ namespace Biz.Common.ClassesDefinition
                             m_ErrorCallBack(Name, exc.Message);
                         }
                     }
-                }
-                else
-                {
-                    Close();
                 }
             }
             
@@ -276,12 +272,13 @@ namespace Biz.Common.ClassesDefinition
         }
 
         /// <summary>
-        /// Runs until Close clears IsAlive. It sleeps 500 ms only when the queue is empty, so
-        /// queued chunks are drained back to back.
+        /// Runs until Close clears IsAlive and the queue is empty, so chunks read before a close
+        /// are still parsed. It sleeps 500 ms only when the queue is empty, so queued chunks are
+        /// drained back to back.
         /// </summary>
         private void ProccessRecivedBuffers()
         {
-            while(IsAlive)
+            while(IsAlive || GetQueueLength() > 0)
             {
                 if(GetQueueLength() > 0)
                 {
@@ -410,7 +407,8 @@ namespace Biz.Common.ClassesDefinition
         public void Close()
         {
             // IsAlive is cleared first so Send becomes a no-op and the buffer-processing loop
-            // ends. The error callback fires on every close, including normal ones.
+            // ends once the chunks already read are parsed. The error callback fires on every
+            // close, including normal ones.
             IsAlive = false;
             if(m_ErrorCallBack != null)
             {

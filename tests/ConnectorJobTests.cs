@@ -1,4 +1,3 @@
-using System;
 using System.Net.Sockets;
 using Xunit;
 
@@ -49,19 +48,19 @@ namespace Biz.Common.ClassesDefinition.Tests
         public void SendChecksTargetName()
         {
             JoinConnectors();
+            Assert.False(m_Sender.Connector.Send("to another", m_Reciever.Connector.Name));
             Assert.True(m_Sender.Connector.Send("to own name", m_Sender.Connector.Name));
             Assert.True(m_Sender.Connector.Send("to empty name", ""));
             WaitFor(() => m_Reciever.Messages.Count == 2);
             Assert.Equal(new[] { m_Reciever.Entry("to own name"), m_Reciever.Entry("to empty name") }, m_Reciever.Messages);
-
-            Assert.False(m_Sender.Connector.Send("to another", Guid.NewGuid().ToString()));
-            Assert.False(m_Sender.Connector.IsAlive);
+            Assert.True(m_Sender.Connector.IsAlive);
         }
 
         [Fact]
         public void CloseStopsConnectorAndPeerCloses()
         {
             JoinConnectors();
+            m_Sender.Connector.Send("last");
             m_Sender.Connector.Close();
 
             Assert.False(m_Sender.Connector.IsAlive);
@@ -69,6 +68,8 @@ namespace Biz.Common.ClassesDefinition.Tests
             Assert.False(m_Sender.Connector.Send("too late"));
             WaitFor(() => !m_Reciever.Connector.IsAlive);
             Assert.Contains(m_Reciever.Entry("Connector is closing!!!"), m_Reciever.Errors);
+            WaitFor(() => m_Reciever.Messages.Count == 1);
+            Assert.Equal(new[] { m_Reciever.Entry("last") }, m_Reciever.Messages);
         }
 
         [Fact]
