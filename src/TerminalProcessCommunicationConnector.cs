@@ -123,14 +123,7 @@ namespace Biz.Common.ClassesDefinition
 
                         if (m_TcpStream.CanWrite)
                         {
-                            try
-                            {
-                                int sent = m_Connector.Client.Send(bytes, bytes.Length, SocketFlags.None);
-                            }
-                            catch
-                            {
-                                throw;
-                            }
+                            m_Connector.Client.Send(bytes, bytes.Length, SocketFlags.None);
                             // Successful sends reset the idle timer, so outgoing traffic also
                             // postpones keep-alives.
                             m_LastSentOrRecieveTime = DateTime.Now;
@@ -314,78 +307,70 @@ namespace Biz.Common.ClassesDefinition
 
             while(isBuffer)
             {
-                try
-                {
-                    while( pos < buffer.Length && buffer[pos] != TerminalProcessCommunicationMessage.Defs.STX) pos++;
+                while( pos < buffer.Length && buffer[pos] != TerminalProcessCommunicationMessage.Defs.STX) pos++;
 
-                    // No STX anywhere means none of the buffered bytes can start a frame, so all
-                    // of them are dropped.
-                    if (pos == buffer.Length) //STX not found
+                // No STX anywhere means none of the buffered bytes can start a frame, so all
+                // of them are dropped.
+                if (pos == buffer.Length) //STX not found
+                {
+                    m_WorkingBuffer.Clear();
+                    break;
+                }
+
+                int stx = pos;
+
+                while (pos < buffer.Length && buffer[pos] != TerminalProcessCommunicationMessage.Defs.ETX) pos++;
+
+                // A header without ETX yet is kept whole so the next chunk can complete it.
+                if (pos == buffer.Length) //ETX not found
+                {
+                    break;
+                }
+
+                int end = pos;
+                byte messageTypeAsByte = buffer[stx + 1];
+                int messageLength = 0;
+                int messeageStart = stx + 2;
+                // If the length text does not parse, messageLength stays 0 and the frame is
+                // treated as having no payload.
+                int.TryParse(TerminalProcessCommunicationMessage.MessageEncoding.GetString(buffer, messeageStart, end - messeageStart), out messageLength);
+                stop = end;
+
+                // With length 0 only the header up to ETX is consumed. Scanning then resumes
+                // at ETX, where the next STX search starts.
+                if (messageLength > 0)
+                {
+                    // The whole payload must already be buffered, which needs at least end +
+                    // messageLength + 1 bytes. Otherwise parsing stops and the partial frame
+                    // stays, from its STX on, for the next pass.
+                    if ((buffer.Length > end + messageLength))
                     {
-                        m_WorkingBuffer.Clear();
+                        stop = end + messageLength + 1;
+                    }
+                    else
+                    {
+                        stop = stx;
                         break;
                     }
 
-                    int stx = pos;
-
-                    while (pos < buffer.Length && buffer[pos] != TerminalProcessCommunicationMessage.Defs.ETX) pos++;
-
-                    // A header without ETX yet is kept whole so the next chunk can complete it.
-                    if (pos == buffer.Length) //ETX not found
+                    // Types other than Normal and Control, such as KeepAlive, are still
+                    // consumed by stop but reach no callback.
+                    if ((messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Normal) || (messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Control))
                     {
-                        break;
+                        stop = end + messageLength + 1;
+                        string actualMessage = TerminalProcessCommunicationMessage.MessageEncoding.GetString(buffer, end + 1, messageLength);
+                        if ((messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Normal) && (m_CallBack != null))
+                        {
+                            m_CallBack(Name, actualMessage);
+                        }
+                        if ((messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Control) && (m_ControlCallBack != null))
+                        {
+                            m_ControlCallBack(Name, actualMessage);
+                        }
                     }
 
-                    int end = pos;
-                    byte messageTypeAsByte = buffer[stx + 1];
-                    int messageLength = 0;
-                    int messeageStart = stx + 2;
-                    // If the length text does not parse, messageLength stays 0 and the frame is
-                    // treated as having no payload.
-                    int.TryParse(TerminalProcessCommunicationMessage.MessageEncoding.GetString(buffer, messeageStart, end - messeageStart), out messageLength);
-                    stop = end;
-
-                    // With length 0 only the header up to ETX is consumed. Scanning then resumes
-                    // at ETX, where the next STX search starts.
-                    if (messageLength > 0)
-                    {
-                        // The whole payload must already be buffered, which needs at least end +
-                        // messageLength + 1 bytes. Otherwise parsing stops and the partial frame
-                        // stays, from its STX on, for the next pass.
-                        if ((buffer.Length > end + messageLength))
-                        {
-                            stop = end + messageLength + 1;
-                        }
-                        else
-                        {
-                            stop = stx;
-                            break;
-                        }
-
-                        // Types other than Normal and Control, such as KeepAlive, are still
-                        // consumed by stop but reach no callback.
-                        if ((messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Normal) || (messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Control))
-                        {
-                            stop = end + messageLength + 1;
-                            string actualMessage = TerminalProcessCommunicationMessage.MessageEncoding.GetString(buffer, end + 1, messageLength);
-                            if ((messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Normal) && (m_CallBack != null))
-                            {
-                                m_CallBack(Name, actualMessage);
-                            }
-                            if ((messageTypeAsByte == (byte)TerminalProcessCommunicationMessage.MessageType.Control) && (m_ControlCallBack != null))
-                            {
-                                m_ControlCallBack(Name, actualMessage);
-                            }
-                        }
-
-                    }
-                    pos = stop;
                 }
-                catch (Exception exc)
-                {
-                    string s = exc.Message;
-                    throw;
-                }
+                pos = stop;
             }
 
             // Only bytes before stop are removed, so an incomplete trailing frame survives into
