@@ -83,10 +83,10 @@ namespace Biz.Common.ClassesDefinition
             m_LastSentOrRecieveTime = DateTime.Now;
             // Reading starts here, before the constructor returns, so callbacks can fire on
             // another thread from this point on.
-            Task.Factory.StartNew(new Action(Recieve));
+            Task.Factory.StartNew(Recieve);
             // Parsing runs on its own thread, so message callbacks never run on the socket reader
             // thread.
-            Task.Factory.StartNew(new Action(ProccessRecivedBuffers));
+            Task.Factory.StartNew(ProccessRecivedBuffers);
         }
 
         public void SendNewConnectionToCallBack()
@@ -104,13 +104,13 @@ namespace Biz.Common.ClassesDefinition
             {
                 // When a name is given, the message is sent only if it matches this connector's
                 // Name. A mismatch sends nothing and leaves this connector open.
-                bool? processMessage = true;
+                bool processMessage = true;
                 if (!string.IsNullOrEmpty(name))
                 {
                     processMessage = (Name == name);
                 }
 
-                if(processMessage ?? false)
+                if(processMessage)
                 {
                     // True is returned once the name check passes, even if the send below fails
                     // and closes the connector.
@@ -283,7 +283,7 @@ namespace Biz.Common.ClassesDefinition
                 }
                 if(GetQueueLength() == 0)
                 {
-                    System.Threading.Thread.Sleep(RECIEVE_INTERVAL_IN_MILISECONDS);
+                    Thread.Sleep(RECIEVE_INTERVAL_IN_MILISECONDS);
                 }
             }
          }
